@@ -1464,5 +1464,19 @@ internal static class CustomerInbox
 		}
 		return text.ToString().Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
 	}
+
+	/// <summary>
+	/// What opens the assistant for a handoff: the detected executable. The command itself travels
+	/// on the clipboard.
+	/// </summary>
+	internal static string AssistantUrl(string command, bool web)
+	{
+		Detection detection = Engine.Detect();
+		if (string.IsNullOrEmpty(detection.Exe))
+		{
+			throw new Exception(detection.Detail);
+		}
+		return detection.Exe;
+	}
 }
 }

@@ -198,11 +198,6 @@ internal sealed partial class MainWindow : MonitorForm {
         else Home();
         UpdateAccountFooter();
     }
-    private async Task CheckOnlineProducts() {
-        // Product updates are flagged only when the remote skill version compares newer than the
-        // packaged one. A missing version means no update.
-        try { ProductCenterData remote = await ProductCenterData.FetchOnlineAsync(updateCancellation.Token); data = remote; productUpdatesAvailable = remote.TradeSkillVersion != null && VersionText.CompareCalendarVersions(remote.TradeSkillVersion.ToString(), VersionText.TradeSkillPackage) > 0; SetUpdateBadge(); if (productPage) ProductCenter(); } catch (OperationCanceledException) {} catch (Exception error) { DiagnosticLog.Write(error); }
-    }
     private void InitializeUpdates() {
         // Four hours, 14,400,000 ms. The product check is started without awaiting it, and it
         // catches its own exceptions.
@@ -216,13 +211,27 @@ internal sealed partial class MainWindow : MonitorForm {
         };
         // Minimizing hides the window to the tray instead of leaving it on the taskbar.
         Resize += delegate { if (WindowState == FormWindowState.Minimized) Hide(); };
+        Shown += TrayReady;
         Shown += async delegate {
             TryConsumePendingProductInstall();
-            UpdateAccountFooter(); UpdateAccount(true);
+            UpdateAccountFooter(); RefreshDesktopAccount();
             RefreshFirstRunTradeSkills();
             ConsumeUpdatedMarker();
         };
     }
+
+    private static string ApplicationPath { get { return System.Reflection.Assembly.GetExecutingAssembly().Location; } }
+    private static string ApplicationDirectory { get { return System.IO.Path.GetDirectoryName(ApplicationPath); } }
+    private void ConsumeUpdatedMarker() { string message = ApplicationUpdates.ConfirmStartup(); if (message.Length > 0) updateMessage = message; }
+    /// <summary>
+    /// A workspace recorded without its skill means the installer's deployment did not finish;
+    /// the app completes it once the assistant is there.
+    /// </summary>
+    private async void TryConsumePendingProductInstall() {
+        if (state == null || !Engine.WorkspaceReady(state.Workspace) || state.SkillFilesInstalled || !Engine.Detect().CanInstall) return;
+        await InstallStandardSkill(false);
+    }
+    private async void RefreshFirstRunTradeSkills() { await UpdateProductSkillSilentlyAsync(); }
 
     private void RestoreWindow() {
         Show(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate();
@@ -264,31 +273,6 @@ internal sealed partial class MainWindow : MonitorForm {
             }
         }
         trayIcon.Icon = unreadIcon;
-    }
-
-    private async Task CheckUpdates(bool manual) {
-        // While a local server address is in use, update checks return at once and leave the
-        // message unchanged.
-        if (LocalServerAddress() != null) return;
-        // Only one check runs at a time. A second manual request gets a status note, and a
-        // background tick returns silently.
-        if (checkingUpdate) { if (manual) { updateMessage = "正在使用已获取的在线目录。"; UpdateStatus(); } return; }
-        ConsumeUpdatedMarker();
-        checkingUpdate = true; if (manual) updateMessage = "正在连接博纳图官网更新目录…";
-        try {
-            AppRelease release = await ApplicationUpdates.GetLatestAsync(updateCancellation.Token);
-            if (release == null) { updateMessage = "当前是最新版本。应用和产品会按你的节奏更新。"; return; }
-            bool alreadyStaged = ApplicationUpdates.LooksStaged(release.Version);
-            // Stays false until the download finishes. If DownloadAsync throws, the flag remains
-            // false, so the badge and restart button never offer an unstaged package.
-            updateReady = alreadyStaged;
-            updateMessage = alreadyStaged ? "新版已准备好，完成当前工作后手动重启。" : "发现新版本 " + release.Version + "。应用会以后台任务下载安装包，下次启动后自动安装和校验。";
-            UpdateStatus();
-            if (!alreadyStaged) await ApplicationUpdates.DownloadAsync(release, ExistingNetScope(), updateCancellation.Token);
-            updateReady = true; updateMessage = "新版已准备好，完成当前工作后手动重启。"; SetUpdateBadge();
-            if (trayIcon != null) trayIcon.ShowBalloonTip(3000, manual ? "Galsalia 已准备更新" : "Galsalia 有可用更新", manual ? "进入“产品中心”，准备好后选择重启更新。" : "新版本已后台下载；进入产品中心后可重启更新。", ToolTipIcon.Info);
-        } catch (OperationCanceledException) { } catch (Exception error) { updateMessage = manual ? ApplicationUpdates.ImportantFriendlyReason(error) : "后台检查更新暂时失败，不影响当前工作。"; DiagnosticLog.Write(error); }
-        finally { checkingUpdate = false; UpdateStatus(); }
     }
     /// <summary>
     /// The label belongs to the updates page and is disposed when another page replaces it.

@@ -40,36 +40,6 @@ namespace CalraDex {
             p.Controls.Add(body); p.Controls.Add(right);
             return p;
         }
-        async Task PrepareEcosystem(EcosystemProduct item, bool manualOnly) {
-            string message;
-            try {
-                InstalledProduct current;
-                message = await Task.Run(delegate() {
-                    bool dependenciesReady = true;
-                    return InstallEcosystemProduct(item, dependenciesReady);
-                });
-                current = EcosystemStore.Load(item.Id);
-                // Only a site-type launcher whose file exists counts as openable; otherwise the
-                // user is pointed to the manual.
-                bool openable = current != null && current.LauncherType == "Site" && !string.IsNullOrEmpty(current.Launcher)
-                             && File.Exists(Path.Combine(current.Directory, current.Launcher));
-                Card("分享后可立即使用", message + "\r\n" + (openable && !manualOnly ? "正在打开已准备好的工具..." : "如需查看操作方法，请打开使用手册。"));
-                if (openable && !manualOnly) {
-                    try { Open(Path.Combine(current.Directory, current.Launcher)); }
-                    catch (Exception openFailure) { Card("已准备完成，但暂时无法自动打开", "可稍后再次打开。\r\n\r\n" + openFailure.Message); }
-                }
-            } catch (Exception error) {
-                Card(item.Name + " 暂时不可用", "当前版本其他功能仍可使用。请保留记录后稍后再试。\r\n\r\n" + error.Message);
-            }
-            // The manual and home actions appear whether preparation succeeded or failed.
-            Actions(item.Name + " · 使用手册", delegate(object s, EventArgs e) { Process.Start(item.Manual); }, "工作台", delegate(object s, EventArgs e) { Home(); }, "", false);
-        }
-
-        async void ProductCenter() {
-            ProductInventory inventory = await Task.Run(delegate() { return ProductCenterService.Inspect(); });
-            ProductCenterView(inventory);
-        }
-
         void ProductCenterView(ProductInventory inventory) {
             Page("PRODUCT CENTER", "产品中心。", "", false, 0);
             productPage = true;
@@ -96,7 +66,7 @@ namespace CalraDex {
             }
             products.RowStyles.Add(new RowStyle(SizeType.Absolute, U(56)));
             Panel skill = new Panel() { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(U(10), U(5), U(10), U(5)) };
-            BrandButton update = ButtonOf(inventory.UpdateAvailable ? "更新兼容技能" : inventory.RepairNeeded ? "检查并修复" : inventory.Installed ? "检查更新" : "安装兼容技能", delegate(object sender, EventArgs args) { PrepareWorkspaceSkill(inventory); }, inventory.UpdateAvailable || !inventory.Installed);
+            BrandButton update = ButtonOf(inventory.UpdateAvailable ? "更新兼容技能" : inventory.RepairNeeded ? "检查并修复" : inventory.Installed ? "检查更新" : "安装兼容技能", delegate(object sender, EventArgs args) { InstallStandardSkill(false); }, inventory.UpdateAvailable || !inventory.Installed);
             update.Dock = DockStyle.Right; update.AutoSize = false; update.Width = U(148); update.Height = U(35);
             LinkLabel settings = new LinkLabel() { Text = "更新设置", Dock = DockStyle.Right, Width = U(64), Font = DesktopFont(8, false), LinkColor = Brand.Teal };
             settings.LinkClicked += delegate(object sender, LinkLabelLinkClickedEventArgs args) { SkillUpdateSettings(); };
@@ -118,7 +88,7 @@ namespace CalraDex {
                     // The list shows one line per release as name and version, joined by line
                     // breaks.
                     Card(updates.Length + " 个产品可更新", "可在专家团或其他产品的“更新并打开”中获取官方缓存版本。\r\n\r\n" + string.Join("\r\n", updates.Select(delegate(RemoteProductRelease release) { return release.Name + " → V" + release.Version; }).ToArray()));
-                    Actions("回到产品中心", delegate(object s, EventArgs e) { ProductCenter(); }, footerLeft.Text, null, "", false);
+                    Actions("回到产品中心", delegate(object s, EventArgs e) { ProductCenter(); }, back.Text, null, "", false);
                 }
             }, "返回工作台", delegate(object sender, EventArgs args) { Home(); }, productMessage == "" ? OnlineProducts.Status : productMessage, false);
             Fit();
@@ -146,56 +116,11 @@ namespace CalraDex {
             return card;
         }
 
-        async Task InstallStandardSkill(bool automatic) {
-            string root = workspace;
-            try {
-                await Task.Run(delegate() { return InstallStandardSkillCore(automatic); });
-                string message = productMessage;
-                // The result is shown only if the workspace is still the one captured before the
-                // await; if the user switched meanwhile, the card would belong to another
-                // workspace.
-                if (workspace == root) Card("兼容技能已就绪", message + "\r\n可继续在工作台选择目录输入客户变化。");
-            } catch (Exception error) {
-                if (workspace == root) Card("暂时无法准备兼容技能", "原有资料体系和写入流程不受影响。可稍后重新准备。\r\n\r\n" + error.Message);
-            }
-        }
-
-        async Task InstallStandardSkillCore(bool automatic) {
-            ProductInventory inventory = ProductCenterService.Inspect();
-            RemoteProductRelease release = inventory.LatestRelease;
-            // A release without a download address or a published hash is treated as not yet
-            // released, so no unverified package can be fetched.
-            if (release == null || string.IsNullOrEmpty(release.DownloadUrl) || string.IsNullOrEmpty(release.Sha256)) throw new Exception("官方尚未发布可安装版本。");
-            // Only a release newer than AppVersion proceeds; an equal or older version stops here
-            // with a message instead of downloading.
-            if (!ProductCenterService.Newer(release.Version, AppVersion)) throw new Exception("当前应用中的兼容技能" + (inventory.Installed ? " V" + inventory.Version : "") + "已是最新版。产品中心只显示获取进度，不会触发应用更新。");
-            // The download is copied into this stream, and ToArray below gives the exact bytes to
-            // hash, independent of the stream position.
-            var source = new MemoryStream();
-            using (var web = new WebClient { UseDefaultCredentials = false }) {
-                // Progress is shown only for a manual install, and only while the label still
-                // exists, because the page may have been rebuilt during the download.
-                web.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs args) { if (!automatic && productProgress != null && !productProgress.IsDisposed) productProgress.Text = "正在安全获取兼容技能包 · " + args.ProgressPercentage + "%"; };
-                byte[] bytes = await web.DownloadDataTaskAsync(release.DownloadUrl);
-                source.Write(bytes, 0, bytes.Length);
-            }
-            byte[] packageBytes = source.ToArray();
-            // The computed digest is uppercase hex with the dashes removed, so the compare ignores
-            // case to accept a published hash in either case. A mismatch throws before any archive
-            // is opened, so nothing reaches the workspace.
-            if (!string.Equals(BitConverter.ToString(SHA256.Create().ComputeHash(packageBytes)).Replace("-", ""), release.Sha256, StringComparison.OrdinalIgnoreCase)) throw new Exception("兼容技能包完整性校验未通过，未写入工作台。");
-            // The archive reads from the same stream the download was written to, so the bytes
-            // hashed above are the bytes installed. The returned message is stored in
-            // productMessage, which InstallStandardSkill and TryAutomaticSkillUpdate read after
-            // the task completes.
-            using (var archive = new ZipArchive(source, ZipArchiveMode.Read)) productMessage = Engine.InstallStandardSkillPackage(archive, release.Version);
-        }
-
         async Task TryAutomaticSkillUpdate() {
-            StandardSkillUpdateAssessment assessment;
+            SkillAssessment assessment;
             try {
                 RemoteProductRelease release;
-                ProductInventory inventory = await Task.Run(delegate() { return ProductCenterService.Inspect(); });
+                ProductInventory inventory = await Task.Run(delegate() { return ProductCenterService.Read(); });
                 release = inventory.LatestRelease;
                 if (release == null || string.IsNullOrEmpty(release.DownloadUrl) || string.IsNullOrEmpty(release.Sha256)) return;
                 // Nothing happens unless the user turned automatic updates on in
@@ -211,13 +136,30 @@ namespace CalraDex {
                 // user to the product center instead of installing without asking.
                 if (assessment.SameContent) return;
                 if (assessment.RequiresConsent) { ProductCenter(); return; }
-                // InstallStandardSkillCore inspects, downloads and verifies the package again on
-                // its own, so the result does not depend on the bytes checked above.
-                await Task.Run(delegate() { return InstallStandardSkillCore(true); });
+                // InstallStandardSkill reads the inventory again and installs the skill this app
+                // carries, so the result does not depend on the bytes checked above.
+                await InstallStandardSkill(true);
                 string message = productMessage;
-                if (workspacePageActive) { RefreshWorkspaceSkillBadge(); RefreshDecisions(); }
-                status.Text = message + " " + DateTime.Now.ToString("yyyy年M月d日 HH:mm");
+                if (workspacePageActive) { SetUpdateBadge(); RefreshDecisions(); }
+                footerHint.Text = message + " " + DateTime.Now.ToString("yyyy年M月d日 HH:mm");
             } catch {}
+        }
+
+        const string AppVersion = "0.1.0-preview.37";
+
+        /// <summary>
+        /// While busy the page's main button is off and the hint names the workspace at work.
+        /// </summary>
+        void SetBusy(string workspace, bool busy, string message) {
+            this.busy = busy;
+            Cursor = busy ? Cursors.WaitCursor : Cursors.Default;
+            if (primary != null) primary.Enabled = !busy;
+            if (message != null) footerHint.Text = busy ? message + " · " + workspace : message;
+        }
+
+        void DashboardPage(string title, string description, string action) {
+            Page("DASHBOARD", title, description, false, 0);
+            Actions(action + "  →", delegate(object sender, EventArgs args) { Home(); }, "产品中心", delegate(object sender, EventArgs args) { ProductCenter(); }, "", false);
         }
 
         void RenderProductPreview(string mode = "current") {

@@ -35,7 +35,7 @@ void AccountLinkCancel(object sender,EventArgs e){accountLinkCancellation.Cancel
 /// </summary>
 void PageClosing(object sender,FormClosingEventArgs e){if(busy&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();}}void PageClosed(object sender,FormClosedEventArgs e){rotation.Dispose();reportingTimer.Dispose();if(installNotice!=null)installNotice.Dispose();if(noticeTimer!=null)noticeTimer.Dispose();DisposeUpdates();}static void ReportRetry(object sender,EventArgs e){OperationalReporting.TrySync(true);}void FormShown(object sender,EventArgs e){OperationalReporting.TrySync(true);reportingTimer.Start();}void FormResized(object sender,EventArgs e){Fit();}void FormDisposed(object sender,EventArgs e){DisposeWorkspace();if(desktopHelpMenu!=null)desktopHelpMenu.Dispose();foreach(var item in desktopFonts.Values)item.Dispose();}void MoveText(object sender,EventArgs e){cultureIndex=(cultureIndex+1)%culture.Count;cultureLabel.Text=culture[cultureIndex];if(showcase!=null&&!showcase.IsDisposed)showcase.SetSlide(showcase.Slide+1);}async void LoginClick(object sender,EventArgs e){try{await OpenWebsiteAccount();}catch(Exception failure){MessageBox.Show(this,failure.Message,"Galsalia");}}void MenuSetup(object sender,EventArgs e){Setup();}void MenuExit(object sender,EventArgs e){Close();}
 static string DownloadLatestProduct(){return OnlineProducts.Refresh(false);}
-static bool OnlineHasUpdate(){return OnlineProducts.UpdatesAvailable()>0;}
+static bool OnlineHasUpdate(){return OnlineProducts.UpdatesAvailable().Length>0;}
 void IconOpen(object a,EventArgs b){RestoreWindow();}
 void IconUpdate(object a,EventArgs b){RestoreWindow();Updates();}
 /// <summary>

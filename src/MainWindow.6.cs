@@ -139,7 +139,7 @@ namespace CalraDex {
                 accountPage = true;
                 Card("连接码", link.userCode);
                 Card("正在等待官网确认", "请在刚打开的浏览器页面中操作。你可以继续使用终端；不会读取业务资料或助手会话。");
-                Actions("再次打开确认页  →", (s, args) => Open(link.verificationUrl), "取消连接", new EventHandler(CancelAccountLink));
+                Actions("再次打开确认页  →", (s, args) => Open(link.verificationUrl), "取消连接", new EventHandler(AccountLinkCancel));
                 Open(link.verificationUrl);
                 // Cap the wait at ten minutes. For example, an expiresIn of 900 gives 600 seconds.
                 var deadline = DateTime.UtcNow.AddSeconds(Math.Min(600, link.expiresIn));

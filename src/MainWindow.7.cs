@@ -72,7 +72,7 @@ namespace CalraDex
                 Page("INSTALLATION", "这一步尚未完成。", ex.Message, true, 1);
                 // The program files may already be in place even though a later step failed.
                 if (WindowsIntegration.Installed()) Card("Galsalia 程序已保存", Engine.AppDir + "\r\n可从系统已安装的应用中找到卸载入口。");
-                Actions("返回检查  →", (_, __) => Detection(), "关闭", (_, __) => Close(), "", false);
+                Actions("返回检查  →", (_, __) => Setup(), "关闭", (_, __) => Close(), "", false);
             }
         }
 
@@ -83,12 +83,12 @@ namespace CalraDex
 
         async Task CheckOnlineProducts()
         {
-            try { await Task.Run(() => OnlineProducts.Refresh(false)); productUpdatesAvailable = await Task.Run(() => OnlineProducts.UpdatesAvailable() > 0); if (!IsDisposed) SetUpdateBadge(); } catch { }
+            try { await Task.Run(() => OnlineProducts.Refresh(false)); productUpdatesAvailable = await Task.Run(() => OnlineProducts.UpdatesAvailable().Length > 0); if (!IsDisposed) SetUpdateBadge(); } catch { }
         }
 
         async void TakeEcosystemUpdate(object s, EventArgs e)
         {
-            await RestoreDesktopAccount();
+            await RefreshDesktopAccount();
             if (ApplicationUpdates.AutomaticDownloads) await CheckUpdates(false);
             await TryAutomaticSkillUpdate();
             await CheckOnlineProducts();
@@ -97,18 +97,18 @@ namespace CalraDex
         async void TrayReady(object s, EventArgs e)
         {
             trayMenu = new ContextMenuStrip();
-            trayMenu.Items.Add("打开 Galsalia", null, TrayOpen);
-            trayUpdate = new ToolStripMenuItem("版本与更新", null, TrayUpdate);
+            trayMenu.Items.Add("打开 Galsalia", null, IconOpen);
+            trayUpdate = new ToolStripMenuItem("版本与更新", null, IconUpdate);
             trayMenu.Items.Add(trayUpdate);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add("退出 Galsalia", null, TrayExit);
+            trayMenu.Items.Add("退出 Galsalia", null, IconExit);
             trayIcon = new NotifyIcon { Icon = Icon, Text = "Galsalia", ContextMenuStrip = trayMenu, Visible = true };
-            trayIcon.DoubleClick += TrayDoubleClick;
-            trayIcon.MouseClick += TrayClicked;
+            trayIcon.DoubleClick += IconDoubleClick;
+            trayIcon.MouseClick += IconClick;
             string replacement = ApplicationUpdates.ConfirmStartup();
             // An empty string means there is nothing to report at startup.
             if (replacement.Length > 0) updateMessage = replacement;
-            updateTimer.Start(); await RestoreDesktopAccount(); if (ApplicationUpdates.AutomaticDownloads) await CheckUpdates(false); await CheckOnlineProducts();
+            updateTimer.Start(); await RefreshDesktopAccount(); if (ApplicationUpdates.AutomaticDownloads) await CheckUpdates(false); await CheckOnlineProducts();
         }
 
         async Task CheckUpdates(bool manual)

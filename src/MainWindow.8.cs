@@ -48,9 +48,9 @@ namespace CalraDex {
             Page("PRODUCT CENTER","产品中心。","查看已部署技能、获取更新，发现更多适合工作的产品。",false,0);
             productPage=true;
             Card("正在读取本机状态","正在核对技能、版本与助手位置…");
-            Actions("返回工作台",pm,"",null,"",false);
+            Actions("返回工作台",HomeClick,"",null,"",false);
             try {
-                var i=await Task.Run(()=>pn());
+                var i=await Task.Run(()=>LoadProductCenter());
                 if(IsDisposed||request!=productRequest||!productPage) return;
                 ProductCenterView(i);
             } catch(Exception ex) {
@@ -58,7 +58,7 @@ namespace CalraDex {
                 Page("PRODUCT CENTER","产品中心。","",false,0);
                 productPage=true;
                 Card("暂时无法读取",ex.Message);
-                Actions("重新读取",po,"返回工作台",pp,"",false);
+                Actions("重新读取",ProductsClick,"返回工作台",HomeClick,"",false);
             }
         }
         async void CheckProductUpdates() {

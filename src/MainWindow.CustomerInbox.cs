@@ -18,8 +18,8 @@ namespace CalraDex
         private Button inboxCorrectButton;
         private Button inboxUndoButton;
         private TabControl workspaceTabs;
-        private List<CustomerNote> inboxNotes;
-        private List<InboxAction> inboxActions;
+        private List<CustomerNote> inboxNotes = new List<CustomerNote>();
+        private List<InboxAction> inboxActions = new List<InboxAction>();
         /// <summary>
         /// Set while the inbox list is being rebuilt so that selection events raised by the rebuild
         /// do not run PreviewCustomerNote against a half-filled list.
@@ -33,12 +33,12 @@ namespace CalraDex
         /// Unsent composer text, keyed by the workspace root the composer was built for, so each
         /// workspace keeps its own draft when the page is rebuilt.
         /// </summary>
-        private readonly Dictionary<string, string> inboxDrafts;
+        private readonly Dictionary<string, string> inboxDrafts = new Dictionary<string, string>();
         private TabPage customerProgress;
         private ComboBox progressCustomers;
         private Label progressSummary;
         private TextBox progressDetails;
-        private readonly List<string> progressEvidence;
+        private readonly List<string> progressEvidence = new List<string>();
         private string progressNote;
         private bool updatingProgress;
         private ListView decisionList;
@@ -52,7 +52,7 @@ namespace CalraDex
         private Button decisionFinish;
         private bool fillingDecisions;
         private int pendingDecisionCount;
-        private readonly Dictionary<string, string> decisionDrafts;
+        private readonly Dictionary<string, string> decisionDrafts = new Dictionary<string, string>();
         private DesktopSession desktopSession;
         private bool desktopAccountOffline;
         private bool accountPage;
@@ -82,10 +82,10 @@ namespace CalraDex
         private LocalState state;
         private string workspace;
         private bool busy;
-        private readonly System.Windows.Forms.Timer rotation;
-        private readonly System.Windows.Forms.Timer reportingTimer;
+        private readonly System.Windows.Forms.Timer rotation = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer reportingTimer = new System.Windows.Forms.Timer();
         private FeatureShowcase showcase;
-        private List<string> culture;
+        private List<string> culture = new List<string>();
         private int cultureIndex;
         private NotifyIcon installNotice;
         private System.Windows.Forms.Timer noticeTimer;
@@ -95,7 +95,7 @@ namespace CalraDex
         private bool ReportingSettingsPending;
         private float desktopDpi;
         private float desktopCompact;
-        private readonly Dictionary<string, Font> desktopFonts;
+        private readonly Dictionary<string, Font> desktopFonts = new Dictionary<string, Font>();
         private Panel desktopHeader;
         private Panel desktopSide;
         private Panel desktopBody;
@@ -108,8 +108,8 @@ namespace CalraDex
         private string desktopSection;
         private bool fittingDesktop;
         private bool scalingDisplay;
-        private readonly System.Threading.CancellationTokenSource updateCancellation;
-        private readonly System.Windows.Forms.Timer updateTimer;
+        private readonly System.Threading.CancellationTokenSource updateCancellation = new System.Threading.CancellationTokenSource();
+        private readonly System.Windows.Forms.Timer updateTimer = new System.Windows.Forms.Timer();
         private NotifyIcon trayIcon;
         private ContextMenuStrip trayMenu;
         private ToolStripMenuItem trayUpdate;
@@ -127,7 +127,7 @@ namespace CalraDex
         private bool productPage;
         private bool skillOperation;
         private int productRequest;
-        private string productMessage;
+        private string productMessage = "";
         private Label productProgress;
         private bool workspacePageActive;
         private bool workspaceReading;
@@ -135,8 +135,9 @@ namespace CalraDex
         private string workspaceRoot;
         private WorkspaceSnapshot workspaceSnapshot;
         private WorkspaceMonitor workspaceMonitor;
-        private readonly System.Windows.Forms.Timer workspaceTimer;
-        private readonly List<WorkspaceChange> workspaceChanges;
+        private readonly System.Windows.Forms.Timer workspaceTimer = new System.Windows.Forms.Timer();
+        private readonly List<WorkspaceChange> workspaceChanges = new List<WorkspaceChange>();
+        private List<WorkspaceRisk> risks = new List<WorkspaceRisk>();
         private List<WorkspaceReminder> workspaceReminders;
         private Label workspaceSummary;
         private Label workspaceReminderSummary;

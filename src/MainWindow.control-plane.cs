@@ -296,11 +296,9 @@ internal sealed partial class MainWindow
             Card("账号与权益", "产品获取记录、资讯订阅及已连接设备可在官网“我的”中查看。付费产品与在线交付以正式发布状态为准。");
             Actions("打开官网个人空间  →", async delegate { await OpenWebsiteAccount(); }, "退出账号", async delegate {
                 if (MessageBox.Show(this, "退出只会移除本机登录状态，不会删除云端间记录或本地文件。", "退出 Galsalia 账号", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
-                // The token is read before the session is cleared. Local sign-out happens first
-                // and does not depend on the server call, whose failures are ignored.
-                var token = desktopSession == null ? "" : desktopSession.session;
-                desktopSession = null; desktopAccountOffline = false; DesktopData.ClearSession();
-                try { if (token.Length > 0) await Api.Logout(token); } catch { }
+                // Primary signs out locally first; the revoke at the service follows and does not
+                // hold up the sign-out.
+                Primary(null, EventArgs.Empty);
                 UpdateAccountFooter(); Home();
             }, "", false);
         }
@@ -343,32 +341,7 @@ internal sealed partial class MainWindow
         form.Controls.Add(legal, 0, 5); form.SetColumnSpan(legal, 2);
         // The button is declared first so the send handler can refer to it.
         Button send = null;
-        send = ButtonOf("获取验证码", async delegate {
-            nativeSending = true; send.Enabled = false; send.Text = "正在发送";
-            try {
-                var result = await Api.SendLoginCode(email.Text.Trim(), accepted.Checked);
-                nativeChallenge = result.challengeId;
-                // Falls back to a 60-second cooldown when the server gives no positive value.
-                int wait = result.retryAfterSeconds > 0 ? result.retryAfterSeconds : 60;
-                nativeRetryAfter = DateTime.UtcNow.AddSeconds(wait);
-                send.Text = wait + "秒后重发";
-                email.ReadOnly = true;
-                // A returned code is filled in only when it has six characters, matching the code
-                // box's MaxLength.
-                if (!string.IsNullOrEmpty(result.debugToken) && result.debugToken.Length == 6)
-                    code.Text = result.debugToken;
-                code.Focus();
-                MessageBox.Show(this, "如果该邮箱符合条件，验证码已发送。请检查该邮箱的“" + result.mailbox + "”收件夹。验证码 10 分钟内有效。", "Galsalia");
-            } catch (Exception ex) {
-                email.ReadOnly = false;
-                if ((ex.Message.Contains("Invalid") || ex.Message.Contains("expired")) && nativeRetryAfter <= DateTime.UtcNow)
-                {
-                    send.Enabled = true; send.Text = "获取验证码";
-                }
-                MessageBox.Show(this, ex.Message, "Galsalia");
-            }
-            finally { nativeSending = false; if (nativeRetryAfter <= DateTime.UtcNow) send.Enabled = true; }
-        }, false);
+        send = ButtonOf("获取验证码", delegate { BeginNativeAccountLink(email, code, accepted, legal, send); }, false);
         send.Dock = DockStyle.Fill; send.MinimumSize = Size.Empty;
         form.Controls.Add(send, 1, 1);
         var codeLabel = new Label { Text = "六位邮箱验证码", Dock = DockStyle.Fill, Font = DesktopFont(9f, false), ForeColor = Brand.Muted };
@@ -382,15 +355,7 @@ internal sealed partial class MainWindow
         content.Controls.Add(legalActions);
         Actions("验证并登录  →", async delegate {
             if (!accepted.Checked) { MessageBox.Show(this, "请先勾选同意使用许可与隐私说明。", "Galsalia"); return; }
-            try {
-                var s = await Api.VerifyLogin(email.Text.Trim(), code.Text.Trim(), nativeChallenge, nativeVerifier, new byte[0], accepted.Checked, "");
-                desktopSession = s; desktopAccountOffline = false; DesktopData.SaveSession(s);
-                // The challenge is cleared after use, so a later attempt has to request a new
-                // code.
-                nativeChallenge = ""; nativeVerifier = ""; UpdateAccountFooter();
-                MessageBox.Show(this, s.created ? "账号已创建并登录。已加载官网保存的翻译与视觉偏好。" : "已登录。已加载官网保存的翻译与视觉偏好。", "Galsalia");
-                Home();
-            } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Galsalia"); }
+            ConfirmNativeAccountLink(code, accepted, legal);
         }, "返回工作台", delegate { Home(); }, "免费基础工作台无需登录即可使用", false);
         Fit();
     }
@@ -398,17 +363,33 @@ internal sealed partial class MainWindow
     {
         if (desktopSession == null) return;
         Cursor = Cursors.WaitCursor;
-        try { Open(await Api.Ticket(desktopSession, "")); }
+        try { Open((await Task.Run(CurrentDesktopBrowserTicket)).url); }
         catch (Exception ex) { if (IsAuthError(ex)) ExpireSession(); else MessageBox.Show(this, ex.Message, "Galsalia"); }
         finally { Cursor = Cursors.Default; }
+    }
+    static bool IsAuthError(Exception error)
+    {
+        var api = error as DesktopApiException;
+        return api != null && api.Status == 401;
+    }
+    /// <summary>
+    /// Clears the stored session the service no longer accepts.
+    /// </summary>
+    void ExpireSession()
+    {
+        DesktopAccount.Clear(); desktopSession = null; desktopAccountOffline = false; UpdateAccountFooter();
+    }
+    static bool ExpectedOffline(Exception error)
+    {
+        return error is System.Net.WebException || error is TimeoutException;
     }
     async Task LinkDesktopAccount()
     {
         if (desktopSession == null) return;
         try
         {
-            desktopSession.user = await Api.Me(desktopSession.session);
-            desktopAccountOffline = false; DesktopData.SaveSession(desktopSession); UpdateAccountFooter(); Page("ACCOUNT CONNECTED", "已连接官网账号。", "后续翻译偏好与账号保存会写入本机加密账本。", true);
+            desktopSession.user = (await Task.Run(CurrentDesktopProfile)).user;
+            desktopAccountOffline = false; DesktopAccount.Save(desktopSession); UpdateAccountFooter(); Page("ACCOUNT CONNECTED", "已连接官网账号。", "后续翻译偏好与账号保存会写入本机加密账本。", true);
         }
         catch (Exception ex) { if (IsAuthError(ex)) ExpireSession(); else if (ExpectedOffline(ex)) { desktopAccountOffline = true; UpdateAccountFooter(); Page("OFFLINE ACCOUNT", "账号仍保留在本机。", "可在联网后重新连接；当前不能同步在线账户。", true); } else MessageBox.Show(this, ex.Message, "Galsalia"); }
     }

@@ -57,13 +57,7 @@ namespace CalraDex
         /// </summary>
         void UpdateAssistantHint(){if(inboxConnectionLink==null||inboxConnectionLink.IsDisposed)return;try{var state=AssistantState();inboxConnectionLink.Text=state.State=="ready"?(AssistantPresence.Responded(workspaceRoot,state.Receipt)?"助手已响应":"待助手确认加载"):state.State=="unprepared"?"准备助手连接":state.State=="disabled"?"连接已停用":"检查助手连接";}catch(Exception){inboxConnectionLink.Text="检查助手连接";}}
 
-        async Task<bool> PrepareAssistantConnection(string root)
-        {
-            var appPath=Assembly.GetExecutingAssembly().Location;var profile=AssistantRegistration.Profile();
-            // Repair runs on a worker thread so the UI stays responsive. The paths and profile are
-            // read first on the calling thread.
-            return await Task.Run(()=>AssistantRegistration.Repair(root,appPath,profile,Engine.DataRoot).State=="ready");
-        }
+        void OpenParent(string path){Open(Path.GetDirectoryName(path));}
 
         async void HandoffCustomerNote()
         {
@@ -74,7 +68,7 @@ namespace CalraDex
             // assistantReady left false. The result of PrepareAssistantConnection is ignored, so
             // any outcome that does not throw counts as ready.
             try{await PrepareAssistantConnection(workspaceRoot);assistantReady=true;}catch(Exception ex){var connect=Forms.MessageBox.Show(this,"未能激活 WorkBuddy 连接器。\r\n"+ex.Message+"\r\n\r\n点“是”检查连接；点“取消”只复制这条动态给助手。","连接动态助手",Forms.MessageBoxButtons.YesNoCancel,Forms.MessageBoxIcon.Warning);if(connect==Forms.DialogResult.Yes){InboxConnection();return;}if(connect==Forms.DialogResult.Cancel)return;}
-            var command=CustomerInbox.AssistantPrompt(note.Id,workspaceRoot)+"\r\n";Forms.Clipboard.SetText(command);
+            var command=CustomerInboxBridge.Prompt(workspaceRoot,note)+"\r\n";Forms.Clipboard.SetText(command);
             try{
                 Open(CustomerInbox.AssistantUrl(command,false));
                 // If the user dismisses the prompt, or opening the assistant throws, the clipboard
@@ -100,7 +94,7 @@ namespace CalraDex
             // open with the error. Disconnecting first checks that there are managed files to
             // remove and asks for confirmation, and the inbox refresh is skipped if the list has
             // been disposed.
-            var steps=new Forms.Label{Dock=Forms.DockStyle.Fill,Font=DesktopFont(10),ForeColor=Brand.Muted,Text="当前工作区："+workspaceRoot+"\r\n\r\n① 点击“连接助手”。Galsalia 会准备连接并保留其他配置。\r\n② 首次在 WorkBuddy 打开“专家·技能·连接器 → 连接器 → 自定义连接器”，找到 galsalia-customer-inbox，按提示点“信任”。若列表未出现此项，退出并重开 WorkBuddy，再查看。\r\n③ 点“保存并打开助手”后，在 WorkBuddy 新任务粘贴指令并发送。工单决定保存在本机，AI 分析内容可能由 WorkBuddy 及所选模型服务处理。"};var buttons=new Forms.FlowLayoutPanel{Dock=Forms.DockStyle.Bottom,Height=U(74),FlowDirection=Forms.FlowDirection.LeftToRight,WrapContents=true,AutoSize=true,AutoSizeMode=Forms.AutoSizeMode.GrowAndShrink};var connect=ButtonOf("连接助手 →",async(_,__)=>{try{await PrepareAssistantConnection(workspaceRoot);UpdateAssistantHint();refresh();if(inboxList!=null&&!inboxList.IsDisposed)UpdateInboxRefresh();dialog.DialogResult=Forms.DialogResult.OK;}catch(Exception ex){Forms.MessageBox.Show(dialog,"连接没有完成。请先打开 WorkBuddy 并允许它新建任务，然后重试。\r\n"+ex.Message,"连接助手",Forms.MessageBoxButtons.OK,Forms.MessageBoxIcon.Error);}},true);var open=InboxButton("查看配置与备份",()=>{var path=AssistantRegistration.Inspect(workspaceRoot,Assembly.GetExecutingAssembly().Location).Path;if(!File.Exists(path)){Forms.MessageBox.Show(dialog,"当前还没有助手配置。","WorkBuddy");return;}OpenParent(path);});var delink=InboxButton("断开连接",()=>{var files=AssistantState().ManagedFiles;if(files.Length==0){Forms.MessageBox.Show(dialog,"当前工作区没有需要删除的助手配置。","WorkBuddy");return;}if(Forms.MessageBox.Show(dialog,"删除 Galsalia 创建的助手文件？\r\n原配置会进入本机备份。原有其他 MCP 配置不会被删除。","删除助手配置",Forms.MessageBoxButtons.OKCancel,Forms.MessageBoxIcon.Warning)!=Forms.DialogResult.OK)return;try{AssistantRegistration.Unlink(workspaceRoot);status.Text="已删除 Galsalia 的助手配置。";UpdateAssistantHint();if(inboxList!=null&&!inboxList.IsDisposed)UpdateInboxRefresh();}catch(Exception ex){Forms.MessageBox.Show(dialog,ex.Message,"WorkBuddy");}});buttons.Controls.Add(connect);buttons.Controls.Add(open);buttons.Controls.Add(delink);dialog.Controls.Add(steps);dialog.Controls.Add(status);dialog.Controls.Add(guide);dialog.Controls.Add(buttons);
+            var steps=new Forms.Label{Dock=Forms.DockStyle.Fill,Font=DesktopFont(10),ForeColor=Brand.Muted,Text="当前工作区："+workspaceRoot+"\r\n\r\n① 点击“连接助手”。Galsalia 会准备连接并保留其他配置。\r\n② 首次在 WorkBuddy 打开“专家·技能·连接器 → 连接器 → 自定义连接器”，找到 galsalia-customer-inbox，按提示点“信任”。若列表未出现此项，退出并重开 WorkBuddy，再查看。\r\n③ 点“保存并打开助手”后，在 WorkBuddy 新任务粘贴指令并发送。工单决定保存在本机，AI 分析内容可能由 WorkBuddy 及所选模型服务处理。"};var buttons=new Forms.FlowLayoutPanel{Dock=Forms.DockStyle.Bottom,Height=U(74),FlowDirection=Forms.FlowDirection.LeftToRight,WrapContents=true,AutoSize=true,AutoSizeMode=Forms.AutoSizeMode.GrowAndShrink};var connect=ButtonOf("连接助手 →",async(_,__)=>{try{await PrepareAssistantConnection(workspaceRoot);UpdateAssistantHint();refresh();if(inboxList!=null&&!inboxList.IsDisposed)RefreshCustomerInbox();dialog.DialogResult=Forms.DialogResult.OK;}catch(Exception ex){Forms.MessageBox.Show(dialog,"连接没有完成。请先打开 WorkBuddy 并允许它新建任务，然后重试。\r\n"+ex.Message,"连接助手",Forms.MessageBoxButtons.OK,Forms.MessageBoxIcon.Error);}},true);var open=InboxButton("查看配置与备份",()=>{var path=AssistantRegistration.Inspect(workspaceRoot,Assembly.GetExecutingAssembly().Location).Path;if(!File.Exists(path)){Forms.MessageBox.Show(dialog,"当前还没有助手配置。","WorkBuddy");return;}OpenParent(path);});var delink=InboxButton("断开连接",()=>{var files=AssistantState().ManagedFiles;if(files.Length==0){Forms.MessageBox.Show(dialog,"当前工作区没有需要删除的助手配置。","WorkBuddy");return;}if(Forms.MessageBox.Show(dialog,"删除 Galsalia 创建的助手文件？\r\n原配置会进入本机备份。原有其他 MCP 配置不会被删除。","删除助手配置",Forms.MessageBoxButtons.OKCancel,Forms.MessageBoxIcon.Warning)!=Forms.DialogResult.OK)return;try{AssistantRegistration.Unlink(workspaceRoot);status.Text="已删除 Galsalia 的助手配置。";UpdateAssistantHint();if(inboxList!=null&&!inboxList.IsDisposed)RefreshCustomerInbox();}catch(Exception ex){Forms.MessageBox.Show(dialog,ex.Message,"WorkBuddy");}});buttons.Controls.Add(connect);buttons.Controls.Add(open);buttons.Controls.Add(delink);dialog.Controls.Add(steps);dialog.Controls.Add(status);dialog.Controls.Add(guide);dialog.Controls.Add(buttons);
             return dialog;
         }
 

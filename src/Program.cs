@@ -12,6 +12,31 @@ using System.Windows.Forms;
 
 namespace CalraDex
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            if (CustomerInboxBridge.Handle(args) || ProgramFilesDeployment.HandleWorker(args)) return;
+            int wait = Array.IndexOf(args, "--wait-for-pid"), pid;
+            if (wait >= 0 && wait + 1 < args.Length && int.TryParse(args[wait + 1], out pid))
+            {
+                try { using (var process = System.Diagnostics.Process.GetProcessById(pid)) process.WaitForExit(); }
+                catch (ArgumentException) { }
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Length == 3 && args[0] == "--helper")
+            {
+                var window = new UpdateProgressWindow(ApplicationUpdates.StagedManifest);
+                Application.Run(window);
+                UpdateProgressWindow.StartAndMonitor(window.LaunchPath);
+                return;
+            }
+            Application.Run(new MainWindow(args.Contains("--app")));
+        }
+    }
+
     internal sealed partial class MainWindow : MonitorForm
     {
         private async Task UpdateProductSkillSilentlyAsync()
