@@ -169,6 +169,7 @@ internal sealed partial class MainWindow : MonitorForm {
         AddHelpItem("联系我们", delegate { Open("https://portal.example/contact?lang=zh#contact-details"); });
         desktopHelpMenu.Items.Add(new ToolStripSeparator());
         AddHelpItem("关于 Galsalia", delegate { AboutDesktop(); });
+        AddHelpItem("应用设置", delegate { AppSettings(); });
         AddHelpItem("检查更新", delegate { Updates(); CheckUpdatesFromMenu(); });
     }
     private async void CheckUpdatesFromMenu() { await CheckUpdates(true); }
