@@ -228,9 +228,9 @@ namespace CalraDex
             if (!new[] { "review", "prepare", "followup", "archive" }.Contains(request.Kind)) throw new Exception("仅支持审核、准备资料、跟进与归档；此连接不授权发信或其他外部操作。");
             var owned = new[] { customer.Log, customer.State, customer.Profile, customer.Overview }.Where(delegate (string p) { return !string.IsNullOrEmpty(p); }).ToArray();
             if (request.Sources == null || request.Sources.Length == 0 || request.Sources.Length > 8) throw new Exception("请选择一到八份该客户的依据。");
-            // Sources are normalised to backslashes and deduplicated case-insensitively, so the
+            // Sources are normalised to the system separator and deduplicated case-insensitively, so the
             // one-to-eight limit above is checked before dedup and the stored list may be shorter.
-            request.Sources = request.Sources.Select(delegate (string p) { return Text(p, 500, true).Replace('/', '\\'); }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            request.Sources = request.Sources.Select(delegate (string p) { return Text(p, 500, true).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar); }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var hashes = new Dictionary<string, string>();
             foreach (var r in request.Sources)
             {
@@ -316,7 +316,7 @@ namespace CalraDex
                 throw new Exception("处理凭证失效或工单已变化，请等待人工重新安排。");
             result = Text(result, 4000, true);
             if (outputs == null || outputs.Length > 8) throw new Exception("结果文件数量无效。");
-            var c = Customer(root, t.CustomerId); var owned = CustomerInbox.PathIn(root, c.Relative).TrimEnd('\\') + "\\";
+            var c = Customer(root, t.CustomerId); var owned = CustomerInbox.PathIn(root, c.Relative).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Each output must resolve under the customer's own folder; the trailing backslash
             // keeps a folder such as "A" from matching "AB".
             foreach (var o in outputs) { var p = CustomerInbox.PathIn(root, o); if (!p.StartsWith(owned, StringComparison.OrdinalIgnoreCase) || !File.Exists(p)) throw new Exception("结果文件须存在于本工单对应客户的目录内。"); }
