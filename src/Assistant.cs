@@ -44,7 +44,10 @@ namespace CalraDex
     {
         private const string Name = "galsalia-customer-inbox";
 
-        internal static string Profile() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".workbuddy"); }
+        /// <summary>
+        /// The assistant's per-user folder, under %USERPROFILE% where that is set.
+        /// </summary>
+        internal static string Profile() { return Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE") ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".workbuddy"); }
 
         private static string ConfigPath(string profile) { return Path.Combine(profile, "mcp.json"); }
 

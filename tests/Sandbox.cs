@@ -17,6 +17,7 @@ namespace CalraDex.Tests
         {
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("USERPROFILE", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             Environment.SetEnvironmentVariable("GALSALIA_ASSISTANT", null);
             Directory.CreateDirectory(Path.Combine(CustomerDir, "原始资料"));
