@@ -315,8 +315,8 @@ internal sealed partial class MainWindow
             // Skipped while a send is in flight, so the "正在发送" text is not overwritten.
             if (nativeSending) return;
             // Ceiling rounds up, so 0.2 seconds left still shows 1秒 and the button enables only at
-            // zero.
-            int seconds = (int)Math.Ceiling((nativeRetryAfter - DateTime.UtcNow).TotalSeconds);
+            // zero. A time long past counts as zero rather than overflowing the int.
+            int seconds = (int)Math.Ceiling(Math.Max(0, (nativeRetryAfter - DateTime.UtcNow).TotalSeconds));
             send.Enabled = seconds <= 0;
             send.Text = seconds > 0 ? seconds + "秒后重发" : "获取验证码";
         };

@@ -322,7 +322,10 @@ namespace GalsaliaService
                 {
                     foreach (var file in files)
                     {
-                        using (var stream = archive.CreateEntry(file.Key).Open()) stream.Write(file.Value, 0, file.Value.Length);
+                        // A fixed entry time keeps a package's bytes, and so its hash, the same across starts.
+                        var entry = archive.CreateEntry(file.Key);
+                        entry.LastWriteTime = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                        using (var stream = entry.Open()) stream.Write(file.Value, 0, file.Value.Length);
                     }
                 }
                 return memory.ToArray();
