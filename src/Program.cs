@@ -21,7 +21,8 @@ namespace CalraDex
             int wait = Array.IndexOf(args, "--wait-for-pid"), pid;
             if (wait >= 0 && wait + 1 < args.Length && int.TryParse(args[wait + 1], out pid))
             {
-                try { using (var process = System.Diagnostics.Process.GetProcessById(pid)) process.WaitForExit(); }
+                // Polled, because under Mono WaitForExit does not wait for a process that is not a child.
+                try { while (true) { using (var process = System.Diagnostics.Process.GetProcessById(pid)) if (process.HasExited) break; Thread.Sleep(200); } }
                 catch (ArgumentException) { }
             }
             Application.EnableVisualStyles();

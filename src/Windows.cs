@@ -44,9 +44,11 @@ namespace CalraDex
             var warnings = new List<string>();
             var record = ReadRecord();
             var exe = record == null ? AppExe : record.Executable;
-            var shellType = Type.GetTypeFromProgID("WScript.Shell");
-            if (shellType == null) { warnings.Add("此系统不提供 Windows 快捷方式服务，桌面与开始菜单入口未创建。"); return warnings; }
-            object shell = Activator.CreateInstance(shellType);
+            Type shellType = null;
+            object shell = null;
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); if (shellType != null) shell = Activator.CreateInstance(shellType); }
+            catch (NotImplementedException) { }
+            if (shell == null) { warnings.Add("此系统不提供 Windows 快捷方式服务，桌面与开始菜单入口未创建。"); return warnings; }
             foreach (var folder in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs })
             {
                 var path = Environment.GetFolderPath(folder);
