@@ -318,7 +318,7 @@ namespace CalraDex
             result = Text(result, 4000, true);
             if (outputs == null || outputs.Length > 8) throw new Exception("结果文件数量无效。");
             var c = Customer(root, t.CustomerId); var owned = CustomerInbox.PathIn(root, c.Relative).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // Each output must resolve under the customer's own folder; the trailing backslash
+            // Each output must resolve under the customer's own folder; the trailing separator
             // keeps a folder such as "A" from matching "AB".
             foreach (var o in outputs) { var p = CustomerInbox.PathIn(root, o); if (!p.StartsWith(owned, StringComparison.OrdinalIgnoreCase) || !File.Exists(p)) throw new Exception("结果文件须存在于本工单对应客户的目录内。"); }
             t.Status = "result_review"; t.Result = result; t.Outputs = outputs;
