@@ -9,8 +9,6 @@ namespace CalraDex
     internal sealed class AssistantReceipt
     {
         public string Backup = "";
-        public string ConfigPath = "";
-        public string Workspace = "";
         public string At = "";
     }
 
@@ -130,7 +128,7 @@ namespace CalraDex
                 throw new AssistantConflict(Hash(existing), Workspace(existing));
             var entry = CustomerInbox.Decode<Dictionary<string, Dictionary<string, Dictionary<string, object>>>>(CustomerInbox.Serialize(CustomerInboxBridge.Configuration(root)))["mcpServers"][Name];
             entry["command"] = exe;
-            var receipt = new AssistantReceipt { Backup = Backup(path, dataRoot), ConfigPath = path, Workspace = root, At = DateTimeOffset.UtcNow.ToString("o") };
+            var receipt = new AssistantReceipt { Backup = Backup(path, dataRoot), At = DateTimeOffset.UtcNow.ToString("o") };
             Servers(config)[Name] = entry;
             Engine.WriteJson(path, config);
             Engine.WriteJson(Path.Combine(dataRoot, "assistant-receipt.json"), receipt);

@@ -37,7 +37,6 @@ namespace CalraDex
     internal sealed class WorkspaceRisk
     {
         public string Kind = "";
-        public string Relative = "";
     }
 
     internal static class WorkspaceFiles
@@ -165,10 +164,10 @@ namespace CalraDex
         {
             risks.Clear();
             var business = snapshot.Files.Where(f => f.Relative.StartsWith("06-我的业务")).ToList();
-            if (business.Count == 0) { risks.Add(new WorkspaceRisk { Kind = "framework", Relative = "06-我的业务" }); return; }
-            if (!business.Any(f => Path.GetFileName(f.Relative) == "00-客户总览.md")) risks.Add(new WorkspaceRisk { Kind = "customer-list", Relative = "06-我的业务" });
+            if (business.Count == 0) { risks.Add(new WorkspaceRisk { Kind = "framework" }); return; }
+            if (!business.Any(f => Path.GetFileName(f.Relative) == "00-客户总览.md")) risks.Add(new WorkspaceRisk { Kind = "customer-list" });
             foreach (var customer in business.GroupBy(f => f.Customer).Where(g => g.Key != "公共资料" && g.Key != "06-我的业务"))
-                if (!customer.Any(f => Path.GetFileName(f.Relative).Contains("状态卡"))) risks.Add(new WorkspaceRisk { Kind = "customer-folder", Relative = customer.Key });
+                if (!customer.Any(f => Path.GetFileName(f.Relative).Contains("状态卡"))) risks.Add(new WorkspaceRisk { Kind = "customer-folder" });
         }
     }
 }
