@@ -51,8 +51,7 @@ namespace CalraDex
 
         private static Dictionary<string, object> Read(string path)
         {
-            if (!File.Exists(path)) return new Dictionary<string, object>();
-            return CustomerInbox.Decode<Dictionary<string, object>>(File.ReadAllText(path, Engine.Utf8)) ?? new Dictionary<string, object>();
+            return Engine.ReadJson(path, new Dictionary<string, object>()) ?? new Dictionary<string, object>();
         }
 
         private static Dictionary<string, object> Servers(Dictionary<string, object> config)
@@ -82,7 +81,7 @@ namespace CalraDex
         internal static AssistantReceipt Receipt(string dataRoot)
         {
             var path = Path.Combine(dataRoot, "assistant-receipt.json");
-            return File.Exists(path) ? CustomerInbox.Decode<AssistantReceipt>(File.ReadAllText(path, Engine.Utf8)) : null;
+            return Engine.ReadJson<AssistantReceipt>(path, null);
         }
 
         internal static AssistantSetup Inspect(string root, string appPath, string profile = null, string dataRoot = null)

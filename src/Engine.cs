@@ -65,7 +65,7 @@ namespace CalraDex
 
         private static Dictionary<string, object> Settings()
         {
-            return File.Exists(SettingsPath) ? Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(SettingsPath, Utf8)) : new Dictionary<string, object>();
+            return ReadJson(SettingsPath, new Dictionary<string, object>());
         }
 
         internal static bool Setting(string name, bool fallback)
@@ -121,6 +121,14 @@ namespace CalraDex
             File.Move(temporary, path);
         }
 
+        /// <summary>
+        /// The JSON file read as T, or the fallback where there is no file.
+        /// </summary>
+        internal static T ReadJson<T>(string path, T fallback)
+        {
+            return File.Exists(path) ? Json.Deserialize<T>(File.ReadAllText(path, Utf8)) : fallback;
+        }
+
         internal static string HashFile(string path)
         {
             using (var stream = File.OpenRead(path)) return Hash(stream);
@@ -139,8 +147,7 @@ namespace CalraDex
 
         internal static LocalState LoadState()
         {
-            if (!File.Exists(StatePath)) return null;
-            return Json.Deserialize<LocalState>(File.ReadAllText(StatePath, Utf8));
+            return ReadJson<LocalState>(StatePath, null);
         }
 
         private static void SaveState(LocalState state) { WriteJson(StatePath, state); }
@@ -228,7 +235,7 @@ namespace CalraDex
         private static string ContentHash(IEnumerable<KeyValuePair<string, string>> files)
         {
             var text = string.Join("\n", files.Select(p => p.Key.Replace('\\', '/') + ":" + p.Value).OrderBy(x => x, StringComparer.Ordinal));
-            return Hash(new MemoryStream(Utf8.GetBytes(text)));
+            return CustomerInbox.Hash(Utf8.GetBytes(text));
         }
 
         private static string DirectoryHash(string dir)

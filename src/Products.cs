@@ -50,7 +50,7 @@ namespace CalraDex
 
         internal static ProductCatalog Catalog()
         {
-            return File.Exists(CatalogPath) ? CustomerInbox.Decode<ProductCatalog>(File.ReadAllText(CatalogPath, Engine.Utf8)) : new ProductCatalog();
+            return Engine.ReadJson(CatalogPath, new ProductCatalog());
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace CalraDex
 
         internal static Dictionary<string, string> Prepared()
         {
-            return File.Exists(PreparedPath) ? CustomerInbox.Decode<Dictionary<string, string>>(File.ReadAllText(PreparedPath, Engine.Utf8)) : new Dictionary<string, string>();
+            return Engine.ReadJson(PreparedPath, new Dictionary<string, string>());
         }
 
         /// <summary>

@@ -166,7 +166,7 @@ namespace CalraDex
 
         private static UpdateTransaction ReadJournal()
         {
-            return File.Exists(Journal) ? CustomerInbox.Decode<UpdateTransaction>(File.ReadAllText(Journal, Engine.Utf8)) : null;
+            return Engine.ReadJson<UpdateTransaction>(Journal, null);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace CalraDex
 
         internal static InstallRecord ReadRecord()
         {
-            return File.Exists(Record) ? CustomerInbox.Decode<InstallRecord>(File.ReadAllText(Record, Engine.Utf8)) : null;
+            return Engine.ReadJson<InstallRecord>(Record, null);
         }
 
         /// <summary>

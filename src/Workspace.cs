@@ -95,9 +95,7 @@ namespace CalraDex
 
         internal static List<WorkspaceReminder> ReadReminders(string root)
         {
-            var path = RemindersPath(root);
-            if (!File.Exists(path)) return new List<WorkspaceReminder>();
-            return CustomerInbox.Decode<List<WorkspaceReminder>>(File.ReadAllText(path, Engine.Utf8)) ?? new List<WorkspaceReminder>();
+            return Engine.ReadJson(RemindersPath(root), new List<WorkspaceReminder>()) ?? new List<WorkspaceReminder>();
         }
 
         internal static void SaveReminders(string root, List<WorkspaceReminder> reminders)
