@@ -30,7 +30,7 @@ namespace CalraDex {
             open.Margin = new Padding(0, 0, 0, U(4));
             open.Width = U(120); open.Height = U(30); open.Font = DesktopFont(9, true); right.Controls.Add(open);
             BrandButton manual = ButtonOf("使用手册", delegate(object sender, EventArgs e) {
-                Process.Start(item.Manual);
+                Open(item.Manual);
             }, false);
             manual.AutoSize = false; manual.MinimumSize = Size.Empty; manual.Padding = Padding.Empty;
             manual.Margin = Padding.Empty;

@@ -54,13 +54,11 @@ namespace CalraDex
         }
 
         /// <summary>
-        /// Without all, a catalog fetched in the last ten minutes is kept. Failures come back as
-        /// the message; the kept catalog stays in use.
+        /// Fetches the catalog the service holds now. Failures come back as the message; the kept
+        /// catalog stays in use.
         /// </summary>
         internal static string Refresh(bool all)
         {
-            DateTimeOffset fetched;
-            if (!all && DateTimeOffset.TryParse(Catalog().fetchedAt, out fetched) && DateTimeOffset.UtcNow - fetched < TimeSpan.FromMinutes(10)) return Status;
             try
             {
                 var catalog = DesktopAccount.Request<ProductCatalog>("/api/desktop/products?appVersion=0.1.0-preview.37", null);
@@ -145,7 +143,7 @@ namespace CalraDex
         {
             var state = Engine.LoadState();
             var assistant = Engine.Detect();
-            var assessment = assistant.CanInstall ? Engine.InspectSkill(assistant) : new SkillAssessment();
+            var assessment = Engine.InspectSkill(assistant);
             bool installed = state != null && state.SkillFilesInstalled && File.Exists(Path.Combine(state.SkillPath, "SKILL.md"));
             bool older = installed && Newer(Engine.CarriedSkillVersion, assessment.CurrentVersion);
             return new ProductInventory

@@ -76,6 +76,44 @@ namespace CalraDex.Tests
         }
 
         [Fact]
+        public void OpeningTheProductCenterFetchesACatalogThatChanged()
+        {
+            using (var box = new Sandbox())
+            {
+                var data = Path.Combine(box.Home, "data.json");
+                var original = File.ReadAllText(Path.Combine(AssistantTests.Repo, "stubs", "service", "data.json"));
+                File.WriteAllText(data, original);
+                using (var service = new ServiceStandIn("--data \"" + data + "\""))
+                {
+                    OnlineProducts.Refresh(false);
+                    EcosystemProducts.Prepare("expert-team", null);
+                }
+                File.WriteAllText(data, original.Replace("\"Version\": \"0.3.1\"", "\"Version\": \"0.3.2\"").Replace("开发信素材包", "开发信素材库"));
+                using (var service = new ServiceStandIn("--data \"" + data + "\""))
+                {
+                    OnlineProducts.Refresh(false);
+                    Assert.Equal("开发信素材库", OnlineProducts.Current()[1].Name);
+                    Assert.Equal("0.3.2", OnlineProducts.UpdatesAvailable().Single().Version);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheInstalledSkillIsReadWhenNoAssistantIsFound()
+        {
+            using (var box = new Sandbox())
+            {
+                Environment.SetEnvironmentVariable("GALSALIA_ASSISTANT", AssistantTests.StandIn);
+                Engine.Install(box.Workspace, Engine.Detect(), null, null, delegate { });
+                Environment.SetEnvironmentVariable("GALSALIA_ASSISTANT", Path.Combine(box.Home, "missing.exe"));
+                var inventory = ProductCenterService.Read();
+                Assert.False(inventory.Assistant.CanInstall);
+                Assert.Equal(Engine.CarriedSkillVersion, inventory.Version);
+                Assert.False(inventory.UpdateAvailable || inventory.RepairNeeded);
+            }
+        }
+
+        [Fact]
         public void WithTheServiceDownTheKeptCatalogStays()
         {
             using (var box = new Sandbox())
