@@ -1077,9 +1077,8 @@ internal static class CustomerInbox
 					w.AfterHash = Hash(After(w));
 					receipt.Writes.Add(w);
 				}
-				// At this point the receipt has no Status, and Recover treats it only as evidence.
-				// The files are written after it is persisted, so a crash leaves the before-images
-				// on disk.
+				// The receipt is saved as "prepared" before any file is written, so after a crash
+				// Recover restores the before-images it holds.
 				Atomic(ReceiptPath(root, receipt.Id), receipt);
 				foreach (InboxWrite write in receipt.Writes)
 				{
@@ -1450,8 +1449,8 @@ internal static class CustomerInbox
 			}
 			foreach (InboxEvent e in n.Proposal.Events)
 			{
-				InboxCustomer c = Customer(root, e.CustomerId);
-				text.AppendLine("\n客户：" + c.Name + "\n" + Details(e).Replace("**", "").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&"));
+				InboxCustomer c = Customers(root).SingleOrDefault(x => x.Id == e.CustomerId);
+				text.AppendLine("\n客户：" + (c == null ? "原客户目录待核" : c.Name) + "\n" + Details(e).Replace("**", "").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&"));
 			}
 		}
 		if (n.Receipt != null)

@@ -99,7 +99,7 @@ internal sealed partial class MainWindow : MonitorForm {
     private void Side(bool wizard, int step = 0) {
         while (sideMenu.Controls.Count > 0) sideMenu.Controls[0].Dispose();
         AddNavigation("我的工作台" + (pendingDecisionCount > 0 ? " · " + pendingDecisionCount : ""), "home", delegate { Home(); }, true);
-        AddNavigation((updateReady ? "产品中心 · 新" : "产品中心"), "products", delegate { ProductCenter(); }, false);
+        AddNavigation((updateReady || productUpdatesAvailable ? "产品中心 · 新" : "产品中心"), "products", delegate { ProductCenter(); }, false);
     }
     private void AddNavigation(string title, string key, Action action, bool workspace) {
         SidebarButton button = new SidebarButton { Text = title, Selected = desktopSection == key, Workspace = workspace, ScaleFactor = desktopDpi / 96f * desktopCompact, Size = new Size(U(200), U(52)), Margin = new Padding(0, 0, 0, U(10)), Font = DesktopFont(workspace ? 11 : 10, true), Cursor = Cursors.Hand };

@@ -391,7 +391,9 @@ namespace CalraDex
             }
             catch (Exception error)
             {
-                // The flag is reset so later previews are not blocked after a failed read.
+                // The flag is reset so later previews are not blocked after a failed read; a fill
+                // that stopped midway still ends its list update.
+                if (inboxFilling) inboxList.EndUpdate();
                 inboxFilling = false;
                 inboxSummary.Text = "动态读取需检查：" + error.Message;
             }
