@@ -240,7 +240,7 @@ internal static class CustomerInbox
 		{
 			return Enumerable.Empty<CustomerNote>();
 		}
-		IEnumerable<string> paths = Directory.GetFiles(folder, "*.json").AsEnumerable();
+		IEnumerable<string> paths = Directory.GetFiles(folder, "*.json");
 		if (recent)
 		{
 			paths = paths.OrderByDescending(File.GetLastWriteTimeUtc).Take(500);
@@ -860,7 +860,7 @@ internal static class CustomerInbox
 	/// Escapes only &amp;, &lt; and &gt;, so user text cannot open an HTML comment or tag inside
 	/// the markdown. Describe reverses the same three replacements in the opposite order.
 	/// </summary>
-	private static string M(string s)
+	private static string Escape(string s)
 	{
 		return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 	}
@@ -868,10 +868,10 @@ internal static class CustomerInbox
 	private static string Details(InboxEvent e)
 	{
 		StringBuilder text = new StringBuilder();
-		text.AppendLine("**" + M(e.Summary) + "**");
-		text.AppendLine("来源：" + M(e.Source) + "；事件日期：" + (e.EventDate == "" ? "未明确" : e.EventDate));
-		if (e.Project != "") text.AppendLine("项目：" + M(e.Project));
-		if (e.Contact != "") text.AppendLine("联系人：" + M(e.Contact));
+		text.AppendLine("**" + Escape(e.Summary) + "**");
+		text.AppendLine("来源：" + Escape(e.Source) + "；事件日期：" + (e.EventDate == "" ? "未明确" : e.EventDate));
+		if (e.Project != "") text.AppendLine("项目：" + Escape(e.Project));
+		if (e.Contact != "") text.AppendLine("联系人：" + Escape(e.Contact));
 		Action<string, List<string>> add = (title, values) =>
 		{
 			if (values.Count > 0)
@@ -879,7 +879,7 @@ internal static class CustomerInbox
 				text.AppendLine("\n" + title + "：");
 				foreach (string value in values)
 				{
-					text.AppendLine("- " + M(value).Replace("\n", "\n  "));
+					text.AppendLine("- " + Escape(value).Replace("\n", "\n  "));
 				}
 			}
 		};
@@ -889,7 +889,7 @@ internal static class CustomerInbox
 		add("待核问题", e.OpenQuestions);
 		if (e.NextAction != "")
 		{
-			text.AppendLine("\n下一步：" + M(e.NextAction) + "；负责人：" + (e.Owner == "" ? "待确认" : M(e.Owner)) + (e.DueDate == "" ? "" : "；旧版跟进日期：" + e.DueDate));
+			text.AppendLine("\n下一步：" + Escape(e.NextAction) + "；负责人：" + (e.Owner == "" ? "待确认" : Escape(e.Owner)) + (e.DueDate == "" ? "" : "；旧版跟进日期：" + e.DueDate));
 		}
 		text.AppendLine("\n本次补充不自动改变原销售阶段；后续工作请结合原始记录核对。");
 		return text.ToString() + FollowUpDetails(e);
@@ -917,14 +917,14 @@ internal static class CustomerInbox
 	private static Dictionary<string, string> Blocks(string root, CustomerNote n)
 	{
 		Dictionary<string, string> blocks = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		int action = 0;
+		int index = 0;
 		foreach (InboxEvent e in n.Proposal.Events)
 		{
 			InboxCustomer c = Customer(root, e.CustomerId);
-			string id = n.Id + "-" + n.Proposal.Id + "-" + action++;
+			string id = n.Id + "-" + n.Proposal.Id + "-" + index++;
 			string raw = Folder.Replace('\\', '/') + "/notes/" + n.Id + ".json";
 			string provenance = "录入：" + n.CreatedAt + "；动态ID：" + n.Id + "；归档方案：" + n.Proposal.Id;
-			string originalText = "\n原始输入（用户记录）：\n> " + M(n.Text).Replace("\n", "\n> ") + (n.Clarification == "" ? "" : "\n\n补充说明：\n> " + M(n.Clarification).Replace("\n", "\n> "));
+			string originalText = "\n原始输入（用户记录）：\n> " + Escape(n.Text).Replace("\n", "\n> ") + (n.Clarification == "" ? "" : "\n\n补充说明：\n> " + Escape(n.Clarification).Replace("\n", "\n> "));
 			string body = Details(e);
 			if (c.Log != "")
 			{
@@ -932,10 +932,10 @@ internal static class CustomerInbox
 			}
 			// When the customer has no log, the original input and the raw entry path go into the
 			// state card instead, so they are still recorded somewhere.
-			AddBlock(blocks, c.State, Wrap(id, "## 最新动态补充" + (e.Project == "" ? "" : " · " + M(e.Project)) + "\n\n" + provenance + "\n\n" + body + (c.Log == "" ? originalText + "\n\n原始条目：`" + raw + "`" : "")));
+			AddBlock(blocks, c.State, Wrap(id, "## 最新动态补充" + (e.Project == "" ? "" : " · " + Escape(e.Project)) + "\n\n" + provenance + "\n\n" + body + (c.Log == "" ? originalText + "\n\n原始条目：`" + raw + "`" : "")));
 			if (c.Overview != "")
 			{
-				AddBlock(blocks, c.Overview, Wrap(id, "### " + M(c.Name) + (e.Project == "" ? "" : " / " + M(e.Project)) + " · 动态\n\n" + provenance + "\n\n" + body + "\n状态卡：`" + c.State.Replace('\\', '/') + "`"));
+				AddBlock(blocks, c.Overview, Wrap(id, "### " + Escape(c.Name) + (e.Project == "" ? "" : " / " + Escape(e.Project)) + " · 动态\n\n" + provenance + "\n\n" + body + "\n状态卡：`" + c.State.Replace('\\', '/') + "`"));
 			}
 		}
 		return blocks;
@@ -966,7 +966,7 @@ internal static class CustomerInbox
 		if (e.CommittedDate != "") text.AppendLine("我方已确认期限：" + e.CommittedDate);
 		if (!string.IsNullOrEmpty(e.NextActionDate)) text.AppendLine("下一步到期日：" + e.NextActionDate);
 		if (e.ReviewDate != "") text.AppendLine("内部复核日期：" + e.ReviewDate);
-		foreach (string path in e.EvidencePaths ?? new string[0]) text.AppendLine("原件：" + M(path.Replace('\\', '/')));
+		foreach (string path in e.EvidencePaths ?? new string[0]) text.AppendLine("原件：" + Escape(path.Replace('\\', '/')));
 		return text.ToString();
 	}
 

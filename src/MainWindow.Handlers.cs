@@ -36,14 +36,14 @@ void AccountLinkCancel(object sender,EventArgs e){accountLinkCancellation.Cancel
 void PageClosing(object sender,FormClosingEventArgs e){if(busy&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();}}void PageClosed(object sender,FormClosedEventArgs e){rotation.Dispose();reportingTimer.Dispose();if(installNotice!=null)installNotice.Dispose();if(noticeTimer!=null)noticeTimer.Dispose();DisposeUpdates();}static void ReportRetry(object sender,EventArgs e){OperationalReporting.TrySync(true);}void FormShown(object sender,EventArgs e){OperationalReporting.TrySync(true);reportingTimer.Start();}void FormResized(object sender,EventArgs e){Fit();}void FormDisposed(object sender,EventArgs e){DisposeWorkspace();if(desktopHelpMenu!=null)desktopHelpMenu.Dispose();foreach(var item in desktopFonts.Values)item.Dispose();}void MoveText(object sender,EventArgs e){cultureIndex=(cultureIndex+1)%culture.Count;cultureLabel.Text=culture[cultureIndex];if(showcase!=null&&!showcase.IsDisposed)showcase.SetSlide(showcase.Slide+1);}async void LoginClick(object sender,EventArgs e){try{await OpenWebsiteAccount();}catch(Exception failure){MessageBox.Show(this,failure.Message,"Galsalia");}}void MenuSetup(object sender,EventArgs e){Setup();}void MenuExit(object sender,EventArgs e){Close();}
 static string DownloadLatestProduct(){return OnlineProducts.Refresh(false);}
 static bool OnlineHasUpdate(){return OnlineProducts.UpdatesAvailable().Length>0;}
-void IconOpen(object a,EventArgs b){RestoreWindow();}
-void IconUpdate(object a,EventArgs b){RestoreWindow();Updates();}
+void IconOpen(object sender,EventArgs e){RestoreWindow();}
+void IconUpdate(object sender,EventArgs e){RestoreWindow();Updates();}
 /// <summary>
 /// Ignored while busy. allowExit must be set before Close for the exit to go through.
 /// </summary>
-void IconExit(object a,EventArgs b){if(busy)return;allowExit=true;Close();}
-void IconDoubleClick(object a,EventArgs b){RestoreWindow();}
-void IconClick(object a,MouseEventArgs b){if(b.Button==MouseButtons.Left)RestoreWindow();}
+void IconExit(object sender,EventArgs e){if(busy)return;allowExit=true;Close();}
+void IconDoubleClick(object sender,EventArgs e){RestoreWindow();}
+void IconClick(object sender,MouseEventArgs e){if(e.Button==MouseButtons.Left)RestoreWindow();}
 static string ReadUpdateManifest(){return ApplicationUpdates.ReadManifest();}
 static Detection Detect(){return Engine.Detect();}
 void HomeClick(object s,EventArgs e){Home();}

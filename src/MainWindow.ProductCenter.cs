@@ -50,9 +50,9 @@ namespace CalraDex {
             Card("正在读取本机状态","正在核对技能、版本与助手位置…");
             Actions("返回工作台",HomeClick,"",null,"",false);
             try {
-                var i=await Task.Run(()=>LoadProductCenter());
+                var inventory=await Task.Run(()=>LoadProductCenter());
                 if(IsDisposed||request!=productRequest||!productPage) return;
-                ProductCenterView(i);
+                ProductCenterView(inventory);
             } catch(Exception ex) {
                 if(IsDisposed||request!=productRequest||!productPage) return;
                 Page("PRODUCT CENTER","产品中心。","",false,0);
@@ -75,22 +75,22 @@ namespace CalraDex {
         async Task InstallStandardSkill(bool automatic) { if(busy || skillOperation || IsDisposed) return; skillOperation=true; try { await InstallStandardSkillCore(automatic); } finally { skillOperation=false; } }
         async Task InstallStandardSkillCore(bool automatic) {
             if(busy || IsDisposed) return;
-            ProductInventory i;
-            try { i = await Task.Run(()=>ProductCenterService.Read()); } catch(Exception ex) { if(!automatic) MessageBox.Show(this,ex.Message,"Galsalia"); return; }
+            ProductInventory inventory;
+            try { inventory = await Task.Run(()=>ProductCenterService.Read()); } catch(Exception ex) { if(!automatic) MessageBox.Show(this,ex.Message,"Galsalia"); return; }
             if(IsDisposed) return;
-            if(automatic && (!ProductCenterService.AutomaticSkillUpdates || !ProductCenterService.CanAutomaticallyUpdate(i))) return;
-            if(!i.Assistant.CanInstall||i.State==null||!Engine.WorkspaceReady(i.State.Workspace)) { if(!automatic) Setup(); return; }
-            if(i.Assessment.RequiresConsent) {
+            if(automatic && (!ProductCenterService.AutomaticSkillUpdates || !ProductCenterService.CanAutomaticallyUpdate(inventory))) return;
+            if(!inventory.Assistant.CanInstall||inventory.State==null||!Engine.WorkspaceReady(inventory.State.Workspace)) { if(!automatic) Setup(); return; }
+            if(inventory.Assessment.RequiresConsent) {
                 // A replacement that needs consent never runs unattended.
                 if(automatic) return;
-                string msg=i.Assessment.Downgrade ? "当前技能比本安装包更新。继续将完整备份，并安装本包 V0.4.7；客户资料保留。是否继续？" : "已有同名技能需要确认。将完整备份后安装新版，客户资料保留。是否继续？";
+                string msg=inventory.Assessment.Downgrade ? "当前技能比本安装包更新。继续将完整备份，并安装本包 V0.4.7；客户资料保留。是否继续？" : "已有同名技能需要确认。将完整备份后安装新版，客户资料保留。是否继续？";
                 if(MessageBox.Show(this,msg,"Galsalia",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK) return;
             }
             // Checked again because busy may have been set while the dialog was open.
             if(busy) return;
             busy=true; productMessage="正在安装技能，请稍等…"; if(productProgress!=null && !productProgress.IsDisposed) productProgress.Text=productMessage; if(footerHint!=null) footerHint.Text=productMessage; if(primary!=null) primary.Enabled=false;
             try {
-                string target=i.State!=null && !String.IsNullOrEmpty(i.State.Workspace)?i.State.Workspace:Engine.ProposedWorkspace(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"Galsalia"));
+                string target=inventory.State!=null && !String.IsNullOrEmpty(inventory.State.Workspace)?inventory.State.Workspace:Engine.ProposedWorkspace(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"Galsalia"));
                 var progress = new Action<string>(message => {
                     // Progress comes from the worker thread and is marshalled to the UI. It is
                     // dropped if the form has no handle or is gone.
@@ -100,8 +100,7 @@ namespace CalraDex {
                     }));
                 });
                 // The assessment is passed only when the user approved it.
-                LocalState r = await Task.Run(()=>Engine.Install(target,i.Assistant,i.State,i.Assessment.RequiresConsent?i.Assessment:null,progress));
-                state=r;
+                state = await Task.Run(()=>Engine.Install(target,inventory.Assistant,inventory.State,inventory.Assessment.RequiresConsent?inventory.Assessment:null,progress));
                 productMessage="外贸标准技能 V0.4.7 已部署。可以开始使用。";
             } catch(Exception ex) { productMessage="本次安装尚未完成："+ex.Message; if(!automatic && !IsDisposed) MessageBox.Show(this,productMessage,"Galsalia",MessageBoxButtons.OK,MessageBoxIcon.Information); } finally { busy=false; if(!IsDisposed) { if(primary!=null && !primary.IsDisposed) primary.Enabled=true; if(productPage) ProductCenter(); } }
         }

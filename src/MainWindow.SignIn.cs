@@ -13,11 +13,10 @@ using System.Web.Script.Serialization;
 
 namespace CalraDex {
     internal sealed partial class MainWindow : MonitorForm {
-        private async void Primary(object sender, EventArgs e)
+        private async void SignOut(object sender, EventArgs e)
         {
             // The local sign-out happens first, so the computer is signed out even if the online
             // revoke fails. The old session is captured so the revoke can still use its token.
-            Func<DesktopGrant> revoke = null;
             DesktopSession old = desktopSession;
             DesktopAccount.Clear();
             desktopSession = null;
@@ -25,14 +24,12 @@ namespace CalraDex {
             UpdateAccountFooter();
             try
             {
-                revoke = () => DesktopAccount.Request<DesktopGrant>("/api/desktop/logout", null, old.token);
-                await Task.Run(revoke);
+                await Task.Run(() => DesktopAccount.Request<DesktopGrant>("/api/desktop/logout", null, old.token));
             }
             catch { MessageBox.Show(this, "本机已退出。联网撤销未完成时，可在官网“我的”中的已连接设备撤销登录。", "Galsalia"); }
         }
 
         private async void BeginNativeAccountLink(TextBox email, TextBox code, CheckBox accepted, Label hint, Button send) {
-            Func<DesktopNativeChallenge> start = null;
             if (!accepted.Checked) {
                 hint.Text = "请先阅读并同意使用许可和隐私说明。";
                 return;
@@ -57,8 +54,7 @@ namespace CalraDex {
             send.Text = "正在提交…";
             try {
                 var verifier = DesktopAccount.Verifier();
-                start = () => DesktopAccount.Request<DesktopNativeChallenge>("/api/desktop/login/start", new { email = address, codeChallenge = DesktopAccount.Challenge(verifier), appVersion = "0.1.0-preview.37", ageConfirmed = true, consentVersion = "2026-10-13-v1" });
-                var challenge = await Task.Run(start);
+                var challenge = await Task.Run(() => DesktopAccount.Request<DesktopNativeChallenge>("/api/desktop/login/start", new { email = address, codeChallenge = DesktopAccount.Challenge(verifier), appVersion = AppVersion, ageConfirmed = true, consentVersion = "2026-10-13-v1" }));
                 // Drop the reply if the form was closed or the email was edited while the request
                 // ran.
                 if (email.IsDisposed || email.Text.Trim() != address) return;
@@ -88,7 +84,6 @@ namespace CalraDex {
         }
 
         private async void ConfirmNativeAccountLink(TextBox code, CheckBox accepted, Label hint) {
-            Func<DesktopGrant> verify = null;
             if (!accepted.Checked || string.IsNullOrEmpty(nativeChallenge) || !Regex.IsMatch(code.Text, "^\\d{6}$")) {
                 hint.Text = "请获取并输入六位验证码，同时确认使用与隐私说明。";
                 return;
@@ -100,8 +95,7 @@ namespace CalraDex {
             var verifier = nativeVerifier;
             var value = code.Text;
             try {
-                verify = () => DesktopAccount.Request<DesktopGrant>("/api/desktop/login/verify", new { challenge = challenge, codeVerifier = verifier, code = value });
-                var grant = await Task.Run(verify);
+                var grant = await Task.Run(() => DesktopAccount.Request<DesktopGrant>("/api/desktop/login/verify", new { challenge = challenge, codeVerifier = verifier, code = value }));
                 var profile = await Task.Run(() => DesktopAccount.Request<DesktopProfile>("/api/desktop/session", null, grant.token));
                 if (IsDisposed) return;
                 desktopSession = new DesktopSession { token = grant.token, expiresAt = grant.expiresAt, user = profile.user };
@@ -121,7 +115,6 @@ namespace CalraDex {
 
         private async Task BeginAccountLink()
         {
-            Func<DesktopLink> start = null;
             // Cancel any earlier polling loop, so only one link attempt can write the session.
             if (accountLinkCancellation != null) accountLinkCancellation.Cancel();
             accountLinkCancellation = new CancellationTokenSource();
@@ -129,8 +122,7 @@ namespace CalraDex {
             primary.Enabled = false;
             try {
                 var verifier = DesktopAccount.Verifier();
-                start = () => DesktopAccount.Request<DesktopLink>("/api/desktop/authorize/start", new { codeChallenge = DesktopAccount.Challenge(verifier), appVersion = "0.1.0-preview.37" });
-                var link = await Task.Run(start);
+                var link = await Task.Run(() => DesktopAccount.Request<DesktopLink>("/api/desktop/authorize/start", new { codeChallenge = DesktopAccount.Challenge(verifier), appVersion = AppVersion }));
                 var verifyingURL = new Uri(link.verificationUrl);
                 // Open the browser only for an https page at portal.example with path /account,
                 // and only when the user code is exactly eight uppercase hex characters.
@@ -148,9 +140,7 @@ namespace CalraDex {
                     // Cancelling makes this throw OperationCanceledException. That exception ends
                     // the attempt silently.
                     await Task.Delay(3000, cancellation);
-                    var finalVerifier = verifier;
-                    Func<DesktopGrant> poll = () => DesktopAccount.Request<DesktopGrant>("/api/desktop/authorize/poll", new { authorizationId = link.id, pollingSecret = link.secret, codeVerifier = finalVerifier });
-                    var grant = await Task.Run(poll);
+                    var grant = await Task.Run(() => DesktopAccount.Request<DesktopGrant>("/api/desktop/authorize/poll", new { authorizationId = link.id, pollingSecret = link.secret, codeVerifier = verifier }));
                     // Check again after each await, so a cancelled attempt never saves a session.
                     cancellation.ThrowIfCancellationRequested();
                     // A "pending" status means keep polling. Any other reply must carry a token.
@@ -174,15 +164,13 @@ namespace CalraDex {
 
         private async Task OpenDesktopBridgedAccount()
         {
-            Func<DesktopBrowserTicket> start = null;
             // Without a local session, open the public account page instead of a bridged sign-in.
             if (desktopSession == null) {
                 Open("https://portal.example/account?lang=zh");
                 return;
             }
             try {
-                start = () => DesktopAccount.Request<DesktopBrowserTicket>("/api/desktop/web-session/start", new { });
-                var ticket = await Task.Run(start);
+                var ticket = await Task.Run(() => DesktopAccount.Request<DesktopBrowserTicket>("/api/desktop/web-session/start", new { }));
                 var uri = new Uri(ticket.url);
                 // The ticket URL must have no query and a fragment of "#" plus 64 lowercase hex
                 // characters. Browsers do not send the fragment to the server in the page request.

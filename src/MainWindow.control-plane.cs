@@ -296,9 +296,9 @@ internal sealed partial class MainWindow
             Card("账号与权益", "产品获取记录、资讯订阅及已连接设备可在官网“我的”中查看。付费产品与在线交付以正式发布状态为准。");
             Actions("打开官网个人空间  →", async delegate { await OpenWebsiteAccount(); }, "退出账号", async delegate {
                 if (MessageBox.Show(this, "退出只会移除本机登录状态，不会删除云端间记录或本地文件。", "退出 Galsalia 账号", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
-                // Primary signs out locally first; the revoke at the service follows and does not
+                // SignOut signs out locally first; the revoke at the service follows and does not
                 // hold up the sign-out.
-                Primary(null, EventArgs.Empty);
+                SignOut(null, EventArgs.Empty);
                 UpdateAccountFooter(); Home();
             }, "", false);
         }

@@ -190,7 +190,7 @@ namespace CalraDex
             if (c == null) throw new Exception("请先确认已建档的客户。");
             return c;
         }
-        private static string Context(string root, string id)
+        private static string ContextVersion(string root, string id)
         {
             var c = CustomerInbox.Context(root, id);
             // The context object is round-tripped through JSON so its ContextVersion field can be
@@ -202,7 +202,7 @@ namespace CalraDex
         {
             var c = Customer(root, t.CustomerId);
             if (c.Conflict != "") throw new Exception(c.Conflict);
-            if (t.ContextVersion != Context(root, t.CustomerId)) throw new Exception("客户资料已有变化，请让助手读取最新资料后重新提出工单。");
+            if (t.ContextVersion != ContextVersion(root, t.CustomerId)) throw new Exception("客户资料已有变化，请让助手读取最新资料后重新提出工单。");
             foreach (var pair in t.SourceHashes ?? new Dictionary<string, string>())
                 if (CustomerInbox.EvidenceHash(root, c, pair.Key) != pair.Value) throw new Exception("工单原件已变化，请让助手重新核对。");
         }
@@ -222,7 +222,7 @@ namespace CalraDex
             {
             if (request == null) throw new Exception("缺少工单内容。");
             var customer = Customer(root, request.CustomerId);
-            if (request.ContextVersion != Context(root, customer.Id)) throw new Exception("客户上下文已变化，请重新读取。");
+            if (request.ContextVersion != ContextVersion(root, customer.Id)) throw new Exception("客户上下文已变化，请重新读取。");
             if (customer.Conflict != "") throw new Exception(customer.Conflict);
             request.Title = Text(request.Title, 180, true); request.Question = Text(request.Question, 3000, true);
             request.Recommendation = Text(request.Recommendation, 2000, true); request.Project = Text(request.Project, 160, false);
