@@ -78,7 +78,7 @@ internal sealed class FeatureShowcase : Control {
         // negative top offset lets it rise past the top edge.
         using (var giant = new Font("Microsoft YaHei UI", 149.33333f * s, FontStyle.Bold, GraphicsUnit.Pixel)) {
             string[] chars = { "博", "纳", "图", "是" };
-            using (var mark = new SolidBrush(Color.FromArgb(16, 20, 122, 109))) g.DrawString(chars[Slide], giant, mark, Width - P(175), -P(13));
+            using (var mark = new SolidBrush(Color.FromArgb(16, Brand.Teal))) g.DrawString(chars[Slide], giant, mark, Width - P(175), -P(13));
         }
         using (var eyebrow = new Font(Font.FontFamily, 12f * s, FontStyle.Bold, GraphicsUnit.Pixel))
             TextRenderer.DrawText(g, "免费基础能力  /  " + (Slide + 1).ToString("00"), eyebrow, new Rectangle(pad, P(21), w, P(23)), Brand.Teal, TextFormatFlags.SingleLine);
@@ -91,7 +91,7 @@ internal sealed class FeatureShowcase : Control {
         int gap = P(19), boxw = (w - gap * 2) / 3, y = P(160), h = P(40);
         for (int i = 0; i < 3; i++) {
             var item = new Rectangle(pad + i * (boxw + gap), y, boxw, h);
-            using (var card = Brand.Round((RectangleF)item, P(7))) using (var fill = new SolidBrush(i == 2 ? Brand.Teal : Color.White)) g.FillPath(fill, card);
+            using (var card = Brand.Round(item, P(7))) using (var fill = new SolidBrush(i == 2 ? Brand.Teal : Color.White)) g.FillPath(fill, card);
             using (var font = new Font(Font.FontFamily, 13.333333f * s, FontStyle.Bold, GraphicsUnit.Pixel))
                 TextRenderer.DrawText(g, flows[Slide][i], font, item, i == 2 ? Color.White : Brand.Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             // The arrow sits in the gap between this box and the next, so it is drawn only after

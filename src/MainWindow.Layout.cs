@@ -180,7 +180,7 @@ internal sealed partial class MainWindow : MonitorForm {
     }
     private void AboutDesktop() {
         Page("ABOUT GALSALIA", "Galsalia", "把 AI 用进真实业务。");
-        Card("版本信息", "桌面应用 0.1.0-preview.37\r\n外贸标准技能 V0.4.7" + ("0.1.0-preview.37".Contains("preview") ? "\r\n当前为预览测试版。" : ""));
+        Card("版本信息", "桌面应用 " + AppVersion + "\r\n外贸标准技能 V0.4.7" + (AppVersion.Contains("preview") ? "\r\n当前为预览测试版。" : ""));
         Card("让 AI 应用走进每个人的真实工作。", "博纳图是 · PRACTICAL AI");
         Actions("检查更新  →", delegate { Updates(); CheckUpdatesFromMenu(); }, "访问官网", delegate { Open("https://portal.example/about?lang=zh"); });
     }
@@ -264,7 +264,7 @@ internal sealed partial class MainWindow : MonitorForm {
             // Built once and cached. The dot is 10 px inset 1 px from the bottom-right corner,
             // e.g. 21..31 on a 32×32 bitmap.
             using (Bitmap bitmap = Icon.ToBitmap()) using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (SolidBrush dot = new SolidBrush(Color.FromArgb(20, 122, 109))) {
+            using (SolidBrush dot = new SolidBrush(Brand.Teal)) {
                 graphics.FillEllipse(dot, bitmap.Width - 11, bitmap.Height - 11, 10, 10);
                 IntPtr handle = bitmap.GetHicon();
                 // The clone owns its own copy, which allows the HICON from GetHicon to be
@@ -283,7 +283,7 @@ internal sealed partial class MainWindow : MonitorForm {
         if (busy) return;
         Page("APPLICATION UPDATES", "每一次更新，继续向前。", "后台准备，方便时重启。客户资料、工作区及已有助手技能继续保留。", false);
         updatesPage = true;
-        FlowLayoutPanel channel = Card("Galsalia · 0.1.0-preview.37", updateMessage);
+        FlowLayoutPanel channel = Card("Galsalia · " + AppVersion, updateMessage);
         // This is the text label, the second control Card adds, so UpdateStatus can refresh it in
         // place.
         updateStatusLabel = (Label)channel.Controls[1];
@@ -316,11 +316,11 @@ internal sealed partial class MainWindow : MonitorForm {
         // A check already running disables the button until it finishes.
         if (checkingUpdate) primary.Enabled = false;
     }
-    private void AddAccountFooter(Panel quote) {
-        quote.Controls.Clear(); quote.Height = U(114);
+    private void AddAccountFooter(Panel panel) {
+        panel.Controls.Clear(); panel.Height = U(114);
         accountFooterIdentity = new Label { Text = "未登录", Dock = DockStyle.Top, Height = U(46), ForeColor = Color.FromArgb(185, 212, 198), Font = DesktopFont(9, false), AutoEllipsis = true };
         accountFooterAction = new LinkLabel { Text = "注册 / 登录", Dock = DockStyle.Bottom, Height = U(28), LinkColor = Color.White, ActiveLinkColor = Color.FromArgb(185, 212, 198), Font = DesktopFont(10, false) };
         accountFooterAction.LinkClicked += delegate { Account(); };
-        quote.Controls.Add(accountFooterIdentity); quote.Controls.Add(accountFooterAction);
+        panel.Controls.Add(accountFooterIdentity); panel.Controls.Add(accountFooterAction);
     }
 }}
